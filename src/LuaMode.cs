@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
-using LuaInterface;
+using NLua;
 using wow;
 using System.IO;
 using MpqViewer.Properties;
@@ -249,12 +249,14 @@ namespace MpqViewer
             }
         }
 
+        [LuaExport(Table = "interop")]
         public void OpenImage(int X, int Y)
         {
             bmp = new Bitmap(X, Y);
             gfx = Graphics.FromImage(bmp);
         }
 
+        [LuaExport(Table = "interop")]
         public void DrawOnImage(string file, int X, int Y)
         {
             // OpenImage must be called first, or gfx is null.
@@ -262,6 +264,7 @@ namespace MpqViewer
             gfx.Flush();
         }
 
+        [LuaExport(Table = "interop")]
         public void CloseImage(string target)
         {
             bmp.Save(target, System.Drawing.Imaging.ImageFormat.Png);
