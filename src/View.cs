@@ -92,8 +92,6 @@ namespace MpqViewer
                 }
             }
 
-            lv01.Items.Clear();
-
             // In virtual mode the count must match the list exactly, or RetrieveVirtualItem
             // indexes past its end.
             lv01.VirtualListSize = list.Count;
