@@ -155,6 +155,9 @@ namespace MpqViewer
 
         private void ExitClick(object sender, EventArgs e)
         {
+            // The dialog result ends ShowDialog and enables the main window again, which hiding
+            // alone does not do under Mono.
+            this.DialogResult = DialogResult.Cancel;
             // Hiding rather than closing keeps the form and its engine for the next ShowDialog.
             this.Hide();
         }
