@@ -76,6 +76,19 @@ public class Tests : IDisposable
     }
 
     [Fact]
+    public void TheWindowListsWhatTheFilterBoxKeeps()
+    {
+        using (MpqViewer.View view = new MpqViewer.View())
+        {
+            ToolStripTextBox box = view.MainMenuStrip.Items.OfType<ToolStripTextBox>().Single();
+            box.Text = "*.txt";
+            typeof(MpqViewer.View).GetMethod("FilterKeyPress", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { box, new KeyPressEventArgs('\r') });
+            Assert.Equal(2, view.Controls.OfType<ListView>().Single().VirtualListSize);
+            Assert.Equal("Files: 2", view.Controls.OfType<StatusStrip>().Single().Items[0].Text);
+        }
+    }
+
+    [Fact]
     public void SortsSizesAsNumbersAndThenInReverse()
     {
         var items = new[] { "10", "9", "100" }.Select(s => new ListViewItem(new[] { "f", s, s })).ToList();
@@ -142,6 +155,23 @@ public class Tests : IDisposable
             Assert.Equal(Color.Red.ToArgb(), result.GetPixel(1, 1).ToArgb());
             Assert.Equal(Color.Red.ToArgb(), result.GetPixel(6, 4).ToArgb());
             Assert.Equal(0, result.GetPixel(3, 3).A);
+        }
+    }
+
+    [Fact]
+    public void ExitEndsTheLuaModeDialogAndLeavesTheMainWindowUsable()
+    {
+        using (MpqViewer.View view = new MpqViewer.View())
+        {
+            view.Show();
+            LuaMode lua = new LuaMode(new Type[] { typeof(Viewer) });
+            Timer timer = new Timer { Interval = 200 };
+            // File > Exit, clicked inside the running dialog.
+            timer.Tick += (s, e) => { timer.Stop(); typeof(LuaMode).GetMethod("ExitClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(lua, new object[] { null, EventArgs.Empty }); };
+            timer.Start();
+            lua.ShowDialog();
+            Assert.True(view.Enabled);
+            Assert.False(lua.IsDisposed);
         }
     }
 
