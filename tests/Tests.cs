@@ -8,8 +8,6 @@ using System.Windows.Forms;
 using MpqViewer;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 public class Tests : IDisposable
 {
     private string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
