@@ -59,12 +59,10 @@ namespace MpqViewer
         }
 
         /// <summary>
+        /// Open individual file as Stream
         /// Exported to Lua as mpq.OpenFile; it assumes an archive set is already open.
         /// </summary>
         [LuaExport(Table = "mpq")]
-        /// <summary>
-        /// Open individual file as Stream
-        /// </summary>
         public static Stream OpenFile(string srcFile)
         {
             return mMpq[srcFile];
@@ -81,23 +79,21 @@ namespace MpqViewer
             ViewerFactory.GetViewerByExtension(srcExt).ViewFile(OpenFile(srcFile), srcFile);
         }
 
-        [LuaExport(Table = "mpq")]
         /// <summary>
         /// Export individual file
         /// </summary>
+        [LuaExport(Table = "mpq")]
         public static bool ExportFile(string srcFile, string dstFile)
         {
             return ExportFile(srcFile, dstFile, false);
         }
 
         /// <summary>
+        /// Export individual file, using default exporter when true
         /// With raw_export set, the ".default" key picks the exporter that copies bytes unchanged,
         /// whatever the destination extension.
         /// </summary>
         [LuaExport(Table = "mpq")]
-        /// <summary>
-        /// Export individual file, using default exporter when true
-        /// </summary>
         public static bool ExportFile(string srcFile, string dstFile, bool raw_export)
         {
             string dstExt;
@@ -140,20 +136,20 @@ namespace MpqViewer
             return result;
         }
 
-        [LuaExport(Table = "mpq")]
         /// <summary>
         /// Returns array of files tested with given filter pattern
         /// </summary>
+        [LuaExport(Table = "mpq")]
         public static MpqArchive.FileInfo[] FilterFileList(string FilterPattern)
         {
             // Like the other filter calls, this throws if no archive has been opened.
             return mMpq.FilterFileList(FilterPattern);
         }
 
-        [LuaExport(Table = "mpq")]
         /// <summary>
         /// Returns array of files tested with given regex filter pattern
         /// </summary>
+        [LuaExport(Table = "mpq")]
         public static MpqArchive.FileInfo[] RegexFilterFileList(string FilterPattern)
         {
             // Same listing, but the pattern is read as a regular expression.
