@@ -10,7 +10,7 @@ namespace MpqViewer.export
         /// </summary>
         public override void ExportFile(Stream srcStream, string path)
         {
-            FileStream tempStream = new FileStream(path, FileMode.Create);
+            FileStream dstStream = new FileStream(path, FileMode.Create);
 
             if (srcStream.Length > 0)
             {
@@ -18,11 +18,11 @@ namespace MpqViewer.export
                 // at the start before this call.
                 byte[] buffer = new byte[srcStream.Length];
                 srcStream.Read(buffer, 0, buffer.Length);
-                tempStream.Write(buffer, 0, buffer.Length);
+                dstStream.Write(buffer, 0, buffer.Length);
             }
 
-            tempStream.Flush();
-            tempStream.Close();
+            dstStream.Flush();
+            dstStream.Close();
         }
     }
 }
