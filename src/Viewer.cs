@@ -59,7 +59,7 @@ namespace MpqViewer
         }
 
         /// <summary>
-        /// Open individual file as Stream
+        /// Open individual file as Stream.
         /// Exported to Lua as mpq.OpenFile; it assumes an archive set is already open.
         /// </summary>
         [LuaExport(Table = "mpq")]
@@ -89,7 +89,7 @@ namespace MpqViewer
         }
 
         /// <summary>
-        /// Export individual file, using default exporter when true
+        /// Export individual file, using default exporter when true.
         /// With raw_export set, the ".default" key picks the exporter that copies bytes unchanged,
         /// whatever the destination extension.
         /// </summary>
