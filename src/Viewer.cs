@@ -51,10 +51,10 @@ namespace MpqViewer
         /// </summary>
         public static void CloseArchive()
         {
-            // The field is not cleared after disposal, so IsOpen still reports true afterwards.
             if (mMpq != null)
             {
                 mMpq.Dispose();
+                mMpq = null;
             }
         }
 
@@ -111,7 +111,7 @@ namespace MpqViewer
                 dstExt = ".default";
 
             // Directory.CreateDirectory also creates any missing parent folders.
-            string dstDir = Path.GetDirectoryName(dstFile);
+            string dstDir = Path.GetDirectoryName(Path.GetFullPath(dstFile));
             if (!Directory.Exists(dstDir))
                 Directory.CreateDirectory(dstDir);
 

@@ -54,6 +54,8 @@ public class Tests : IDisposable
         Assert.Equal(new[] { Sep(@"Data\Sub\x.TXT"), Sep(@"Data\readme.txt"), "a.bin" }, files.Select(f => f.Name));
         Assert.Equal(11u, files[1].UncompressedSize);
         Assert.True(files[1].CompressedSize > 0);
+        Viewer.CloseArchive();
+        Assert.False(Viewer.IsOpen);
     }
 
     [Fact]
@@ -104,6 +106,12 @@ public class Tests : IDisposable
         Assert.Equal("sub file", File.ReadAllText(dst));
         Assert.False(Viewer.ExportFile("none.txt", Path.Combine(dir, "none", "none.txt")));
         Assert.False(Directory.Exists(Path.Combine(dir, "none")));
+        // A bare file name goes to the current folder.
+        string cwd = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = dir;
+        try { Assert.True(Viewer.ExportFile("a.bin", "bare.bin")); }
+        finally { Environment.CurrentDirectory = cwd; }
+        Assert.Equal("abc", File.ReadAllText(Path.Combine(dir, "bare.bin")));
     }
 
     [Fact]
