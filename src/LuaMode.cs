@@ -263,7 +263,8 @@ namespace MpqViewer
         public void DrawOnImage(string file, int X, int Y)
         {
             // OpenImage must be called first, or gfx is null.
-            gfx.DrawImageUnscaled(Image.FromFile(file), X, Y);
+            using (Image image = Image.FromFile(file))
+                gfx.DrawImageUnscaled(image, X, Y);
             gfx.Flush();
         }
 
